@@ -1,0 +1,11 @@
+namespace ManicTime.Client
+{
+	/// <summary>
+	/// How a timeline sync conflict is resolved.
+	/// </summary>
+	public enum SynchronizationConflictAction
+	{
+		Republish,
+		Merge,
+	}
+}
