@@ -19,7 +19,7 @@ namespace ManicTime.Client.Mtc.Linux
             commandTypes.Each(t => builder.RegisterType(t));
             // The factory resolves commands lazily through the container, so each Create yields a
             // fresh resolve.
-            builder.Register(c => new CommandFactory(commandTypes, c.Resolve)).SingleInstance();
+            builder.Register(c => { var context = c.Resolve<IComponentContext>(); return new CommandFactory(commandTypes, context.Resolve); }).SingleInstance();
         }
 
         Type[] FindCommandTypes(Assembly assembly)
