@@ -79,7 +79,7 @@ namespace Plugins.Socket
 					_server.Start();
 					System.Console.WriteLine("Listening:" + (_startPort + i));
 				}
-				catch (SocketException)
+				catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
 				{
 					_server = null;
 					continue;
