@@ -58,6 +58,8 @@ namespace Shared.Storage.SQLite
 				.SingleInstance();
 
 			builder.RegisterType<SQLiteDatabaseProvider>()
+				.AsSelf()
+				.As<Shared.Storage.Databases.Sql.ISqlDatabaseProvider>()
 				.SingleInstance();
 
 			builder.RegisterType<SQLiteDatabaseUpdateProviderFactory>()
