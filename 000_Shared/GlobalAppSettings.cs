@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Reactive.Subjects;
 using System.Text.Json;
 
 namespace Oblatix.ManicTime.Shared
@@ -12,6 +15,8 @@ namespace Oblatix.ManicTime.Shared
         static readonly JsonSerializerOptions FileOptions = new JsonSerializerOptions { WriteIndented = true };
         readonly string _settingsFilePath;
         readonly object _sync = new object();
+        readonly Subject<GlobalAppSettingsSnapshot> _updates = new Subject<GlobalAppSettingsSnapshot>();
+        readonly ConcurrentDictionary<Type, object> _sections = new ConcurrentDictionary<Type, object>();
         GlobalAppSettingsSnapshot _snapshot;
 
         public GlobalAppSettings(string settingsFilePath)
@@ -29,6 +34,22 @@ namespace Oblatix.ManicTime.Shared
                 return _snapshot;
         }
 
+        /// <summary>
+        /// Each committed change publishes the new snapshot.
+        /// </summary>
+        public IObservable<GlobalAppSettingsSnapshot> ObserveUpdates()
+        {
+            return _updates;
+        }
+
+        /// <summary>
+        /// The settings section of type T; one instance per type for the life of these settings.
+        /// </summary>
+        public T Get<T>() where T : new()
+        {
+            return (T)_sections.GetOrAdd(typeof(T), t => new T());
+        }
+
         public GlobalAppSettingsUpdater GetUpdater()
         {
             return new GlobalAppSettingsUpdater(this, GetSnapshot().Values);
@@ -36,11 +57,13 @@ namespace Oblatix.ManicTime.Shared
 
         internal void Commit(Dictionary<string, JsonElement> values)
         {
+            GlobalAppSettingsSnapshot snapshot;
             lock (_sync)
             {
                 File.WriteAllText(_settingsFilePath, JsonSerializer.Serialize(values, FileOptions));
-                _snapshot = new GlobalAppSettingsSnapshot(values);
+                _snapshot = snapshot = new GlobalAppSettingsSnapshot(new Dictionary<string, JsonElement>(values));
             }
+            _updates.OnNext(snapshot);
         }
     }
 }

@@ -1,0 +1,12 @@
+using System.Reactive.Concurrency;
+
+namespace Oblatix.ManicTime.Shared
+{
+    public static class Schedulers
+    {
+        public static IScheduler TaskPool
+        {
+            get { return TaskPoolScheduler.Default; }
+        }
+    }
+}
