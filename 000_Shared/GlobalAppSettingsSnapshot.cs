@@ -5,7 +5,7 @@ namespace Oblatix.ManicTime.Shared
 {
     public class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
     {
-        static readonly JsonSerializerOptions ValueOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+        static readonly JsonSerializerOptions ValueOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } };
 
         internal GlobalAppSettingsSnapshot(IReadOnlyDictionary<string, JsonElement> values)
         {

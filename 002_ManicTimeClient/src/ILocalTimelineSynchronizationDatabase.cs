@@ -1,8 +1,8 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.SystemInformation;
-using ManicTime.Shared.Storage.Timelines.ChangeLogs;
-using ManicTime.Shared.Storage.Timelines.ChangeLogs.Schema;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using ManicTime.Storage;
 
 namespace ManicTime.Client

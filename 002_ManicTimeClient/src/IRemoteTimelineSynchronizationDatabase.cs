@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
-using ManicTime.Shared.Storage.Timelines.ChangeLogs;
-using ManicTime.Shared.Storage.Timelines.ChangeLogs.Schema;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using ManicTime.Storage;
 
 namespace ManicTime.Client

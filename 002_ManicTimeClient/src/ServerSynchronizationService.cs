@@ -69,7 +69,7 @@ namespace ManicTime.Client
 				{
 					// Only ManicTime Server targets are synced both ways; every other server type
 					// only receives uploads.
-					TimelineSynchronizationDirection direction = server.ServerType == SettingsServerType.ManicTimeServer ? TimelineSynchronizationDirection.Bidirectional : TimelineSynchronizationDirection.Upload;
+					TimelineSynchronizationDirection direction = server.ServerType == SettingsServerType.ManicTimeServer ? TimelineSynchronizationDirection.Both : TimelineSynchronizationDirection.LocalToRemote;
 					foreach (SettingsServerTimeline serverTimeline in server.Timelines)
 					{
 						// Key combines server and timeline, e.g. "abc;xyz", so the same timeline

@@ -1,4 +1,4 @@
-using ManicTime.Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs;
 using ManicTime.Storage;
 
 namespace ManicTime.Client.Synchronization

@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace ManicTime.Client.Synchronization
 {
@@ -20,6 +21,9 @@ namespace ManicTime.Client.Synchronization
 			builder.RegisterType<LocalTimelineSynchronizationDatabase>().As<ILocalTimelineSynchronizationDatabase>();
 			builder.RegisterType<WebRemoteTimelineSynchronizationDatabase>().As<IRemoteTimelineSynchronizationDatabase>();
 			builder.RegisterType<TimelineMasterAndReplicaChanger>().SingleInstance();
+			builder.RegisterType<ServerSynchronizationStartupService>().As<IStartupService>().SingleInstance();
+			builder.RegisterType<TimelineMasterAndReplicaChangeService>().As<IStartupService>().SingleInstance();
+			builder.RegisterType<Storage.SslCertificates.SslCertificateExceptionDatabase>().As<Storage.SslCertificates.ISslCertificateExceptionDatabase>().SingleInstance();
 		}
 	}
 }

@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.DeviceInformation;
@@ -33,6 +35,31 @@ namespace ManicTime.Client.Synchronization
 			this._timelineService = timelineService;
 			this._timelineLockService = timelineLockService;
 			this._deviceInfoReader = deviceInfoReader;
+		}
+
+		/// <summary>
+		/// Turns this device's timelines into replicas (their changes become private, to be published) or back into
+		/// masters, as the server timelines in the settings now say.
+		/// </summary>
+		public async Task ChangeTimelinesAsync(CancellationToken cancellationToken)
+		{
+			using (await this._asyncLock.LockAsync(cancellationToken).ConfigureAwait(false))
+			{
+				var deviceEnvironmentId = (await this._deviceInfoReader.GetDeviceInfoAsync(cancellationToken).ConfigureAwait(false)).EnvironmentId;
+				var serverTimelines = this._appSettings.GetSnapshot().GetAllValidServers().SelectMany(s => s.Timelines).ToArray();
+				foreach (var timeline in this._timelineCache.Timelines)
+				{
+					var toReplica = ShouldChangeToReplica(timeline, deviceEnvironmentId, serverTimelines);
+					if (!toReplica && !ShouldChangeToMaster(timeline, deviceEnvironmentId, serverTimelines))
+						continue;
+					using (await this._timelineLockService.LockAsync(timeline.TimelineKey, cancellationToken).ConfigureAwait(false))
+					{
+						var current = await this._timelineService.GetTimelineAsync(timeline.TimelineKey, cancellationToken).ConfigureAwait(false);
+						if (current != null && (current.PrivateChangeLog == null) == toReplica)
+							await this._timelineService.SaveTimelineAsync(toReplica ? current.ToReplica() : current.ToMaster(), cancellationToken).ConfigureAwait(false);
+					}
+				}
+			}
 		}
 
 		/// <summary>

@@ -55,7 +55,7 @@ namespace ManicTime.Client.Synchronization
         {
             var serverHttpClient = _serverHttpClientFactory.CreateClient(
                 _serverUrl,
-                _credentials,
+                _credentials, _defaultRequestHeaders,
                 userAgentProduct: "desktop-client");
             var response = await serverHttpClient.PostAsync<TimelineResource>(
                     requestUri: "manictime/v3/timelines",
@@ -64,11 +64,11 @@ namespace ManicTime.Client.Synchronization
                             new V3TimelinePostRequestResource(
                                 timelineKey: timelineKey,
                                 name: name,
-                                schema: new V3ChangeLogSchemaResource(schemaType),
+                                schema: V3TimelineSchemaResource.Create(schemaType),
                                 isReadOnly: isReadOnly,
                                 properties: new[]
                                 {
-                                    new V3TimelinePropertyResource("schema-version", 1),
+                                    new V3TimelinePropertyResource { Name = "schema-version", Value = "1" },
                                 }))),
                     contentType: "application/json",
                     cancellationToken: cancellationToken)
@@ -85,7 +85,7 @@ namespace ManicTime.Client.Synchronization
         {
             var serverHttpClient = _serverHttpClientFactory.CreateClient(
                 _serverUrl,
-                _credentials,
+                _credentials, _defaultRequestHeaders,
                 userAgentProduct: "desktop-client");
             var response = await serverHttpClient.GetAsync<TimelineResource>(
                     requestUri: "manictime/v3/timelines/" + timelineKey,
@@ -114,7 +114,7 @@ namespace ManicTime.Client.Synchronization
         {
             var serverHttpClient = _serverHttpClientFactory.CreateClient(
                 _serverUrl,
-                _credentials,
+                _credentials, _defaultRequestHeaders,
                 userAgentProduct: "desktop-client");
             var timelinesResponse = await serverHttpClient.GetAsync<TimelinesResource>(
                     requestUri: "manictime/v3/timelines",
@@ -135,7 +135,7 @@ namespace ManicTime.Client.Synchronization
 
         /// <summary>
         /// Reads changes after afterChangeId, at most maxChangeCount of them. A 404 becomes
-        /// TimelineDoesNotExistException.
+        /// RemoteTimelineNotFoundException.
         /// </summary>
         public async Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(
             string timelineKey,
@@ -145,7 +145,7 @@ namespace ManicTime.Client.Synchronization
         {
             var serverHttpClient = _serverHttpClientFactory.CreateClient(
                 _serverUrl,
-                _credentials,
+                _credentials, _defaultRequestHeaders,
                 userAgentProduct: "desktop-client");
             var response = await serverHttpClient.GetAsync<TimelineResource>(
                     requestUri:
@@ -155,17 +155,15 @@ namespace ManicTime.Client.Synchronization
 
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
-                throw new TimelineDoesNotExistException();
+                throw new RemoteTimelineNotFoundException(timelineKey);
             }
 
             response.EnsureSuccessStatusCode();
             var changes = response.Result;
             var newChanges = changes.Changes.Select(c => c.CreateChange()).ToArray();
 
-            // A full page is taken to mean more changes may follow. For example, with
-            // maxChangeCount 100, exactly 100 returned sets the flag, while 99 does not. A last
-            // page of exactly max size costs one extra empty fetch.
-            return new TimelineSynchroniationChanges(changes.Changes.Length == maxChangeCount, newChanges);
+            // The state is the timeline's as the server answered with this page.
+            return new TimelineSynchroniationChanges(CreateTimelineSynchronizationState(changes), newChanges);
         }
 
         /// <summary>
@@ -183,17 +181,17 @@ namespace ManicTime.Client.Synchronization
         {
             var serverHttpClient = _serverHttpClientFactory.CreateClient(
                 _serverUrl,
-                _credentials,
+                _credentials, _defaultRequestHeaders,
                 userAgentProduct: "desktop-client");
             var response = await serverHttpClient.PostAsync<TimelineResource>(
                     requestUri: "manictime/v3/timelines/" + timelineKey,
                     content: Encoding.UTF8.GetBytes(
                         JsonSerializerHelper.UninttendedSerialize(
-                            new V3ChangesPostRequestResource(
-                                new V3ChangeLogSchemaResource(schemaType),
-                                expectedEnvironmentId,
-                                expectedLastChangeId.ToString(),
-                                changes.Select(change => change.CreateResource()).ToArray()))),
+                            new V3ChangesPostRequestResource {
+                                Schema = V3TimelineSchemaResource.Create(schemaType),
+                                ExpectedEnvironmentId = expectedEnvironmentId,
+                                ExpectedLastChangeId = expectedLastChangeId?.ToString(),
+                                Changes = changes.Select(V3ChangeResource.Create).ToArray() })),
                     contentType: "application/json",
                     cancellationToken: cancellationToken)
                 .ConfigureAwait(false);

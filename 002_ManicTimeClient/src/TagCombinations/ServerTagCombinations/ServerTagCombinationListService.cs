@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -46,15 +47,12 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
                     return null;
                 }
 
-                // An empty response becomes id 0 with no combinations rather than null, and an
-                // offline server gives a null cache timestamp so it is not treated as a valid
-                // validator.
+                // An empty response becomes no combinations rather than null, and an offline
+                // server gives a null ETag so it is not treated as a valid validator.
                 return new ServerTagCombinationList(
-                    response.Response?.TagCombinationListId ?? 0,
-                    response.Response?.CacheTimestamp,
-                    response.Response?.TagCombinations ??
-                    new ServerCommunication.V2.Resources.TagCombinationResource[0],
-                    response.ServerIsOffline ? null : EnsureCacheTimestampDoubleQuoted(response.Etag));
+                    eTag: response.ServerIsOffline ? null : EnsureCacheTimestampDoubleQuoted(response.Etag),
+                    tagCombinations: (response.Result?.TagCombinations ??
+                    new ServerCommunication.V2.Resources.TagCombinationResource[0]).Select(tc => tc.Tags).ToArray());
             }
         }
 

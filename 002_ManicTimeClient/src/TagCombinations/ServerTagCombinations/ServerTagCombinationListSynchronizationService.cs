@@ -86,17 +86,14 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 				// only if the server data differs.
 				if (clientServerCombinationList is null)
 				{
-					clientServerCombinationList = new TagCombinationList()
-					{
-						TagCombinationListId = 1,
-						Name = ""
-					};
+					clientServerCombinationList = new TagCombinationList(1, null, new TagCombinationDto[0], null);
 				}
 
-				var serverTagCombinationList = await _serverTagCombinationListService.GetCurrentListAsync(
-					cancellationToken);
-				// When the two lists are equal no save is made, and Completed is still reported.
-				if (clientServerCombinationList.CombinationList == serverTagCombinationList.Combinations)
+				var serverTagCombinationList = await _serverTagCombinationListService.GetTagCombinationListFromServerAsync(
+					clientServerCombinationList.CacheTimestamp, cancellationToken);
+				// When the server's ETag is the one saved with the list, no save is made, and
+				// Completed is still reported.
+				if (clientServerCombinationList.CacheTimestamp == serverTagCombinationList.ETag)
 					return;
 
 				// Checked just before the write, so a cancel requested while the server call ran
@@ -104,7 +101,7 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 				cancellationToken.ThrowIfCancellationRequested();
 
 				await _tagCombinationListDatabase.SaveTagCombinationListAsync(
-					clientServerCombinationList with { CombinationList = serverTagCombinationList.Combinations },
+					new TagCombinationList(clientServerCombinationList.TagCombinationListId, serverTagCombinationList.ETag, serverTagCombinationList.TagCombinations, null, clientServerCombinationList.Timestamp),
 					cancellationToken);
 			}
 			catch (Exception ex)

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading.Tasks;
+using Autofac;
+using ManicTime.Client.Storage.ServerCommunication;
+using ManicTime.Client.Storage.SslCertificates;
+using ManicTime.Client.TagCombinations;
+using ManicTime.Client.TagCombinations.ServerTagCombinations;
+using Shared.Storage.Caching;
+using Xunit;
+using static Tests.Client.ClientTestHost;
+
+namespace Tests.Client
+{
+    public class TagCombinationTests
+    {
+        [Fact]
+        public async Task ServerListIsSavedAsListOneAndCachedOnceUntilItChanges()
+        {
+            using var host = new ClientTestHost();
+            host.State.TagCombinationList = new SyncServer.TagCombinationList { ETag = "\"7\"", TagCombinations = new[] { "Work, project a,work", "Home" } };
+            var client = host.StartClient(host.WriteSettings("tags", host.Server("main", "secret", "ManicTimeServer")));
+            await client.Resolve<TagCombinationListCache>().RefreshCacheIfStaleAsync(TimeSpan.Zero, None);
+            var saved = new List<TagCombinationListSaved>();
+            using var subscription = client.Resolve<IObservable<TagCombinationListSaved>>().Subscribe(saved.Add);
+            var cached = WaitForAsync(client.Resolve<IObservable<CachedValueUpdated<int, TagCombinationList>>>(), u => u.Key == 1);
+            var statuses = new List<ServerTagCombinationListSynchronizationStatusChangeType>();
+            using var statusSubscription = client.Resolve<IObservable<ServerTagCombinationListSynchronizationStatusChanged>>().Subscribe(s => statuses.Add(s.ChangeType));
+            var synchronization = client.Resolve<ServerTagCombinationListSynchronizationService>();
+
+            await synchronization.SynchronizeAsync();
+            var list = (await cached).NewValue;
+            Assert.Equal("\"7\"", list.CacheTimestamp);
+            Assert.Equal(new[] { "Work, project a", "Home" }, list.TagCombinations.Select(tc => string.Join(", ", tc.Tags)));
+
+            await synchronization.SynchronizeAsync();
+            Assert.Single(saved);
+            Assert.Equal(list.Timestamp, (await client.Resolve<ITagCombinationListDatabase>().GetTagCombinationListAsync(1, None)).Timestamp);
+            Assert.Equal(new[] { ServerTagCombinationListSynchronizationStatusChangeType.Started, ServerTagCombinationListSynchronizationStatusChangeType.Completed }, statuses.Distinct());
+
+            var refused = host.StartClient(host.WriteSettings("refused", host.Server("main", "wrong", "ManicTimeServer")));
+            var error = WaitForAsync(refused.Resolve<IObservable<ServerTagCombinationListSynchronizationStatusChanged>>(), s => s.ChangeType == ServerTagCombinationListSynchronizationStatusChangeType.ErrorOccured);
+            await Assert.ThrowsAnyAsync<Exception>(() => refused.Resolve<ServerTagCombinationListSynchronizationService>().SynchronizeAsync());
+            Assert.NotNull((await error).Exception);
+            Assert.Null(await refused.Resolve<ITagCombinationListDatabase>().GetTagCombinationListAsync(1, None));
+        }
+
+        [Fact]
+        public async Task ListsAndCertificateExceptionsAreStoredWithConcurrencyChecks()
+        {
+            using var host = new ClientTestHost();
+            var client = host.StartClient(host.WriteSettings("store"));
+            var lists = client.Resolve<ITagCombinationListDatabase>();
+            var created = await lists.SaveTagCombinationListAsync(new TagCombinationList(5, null, new[] { "a" }, null, null), None);
+            var updated = await lists.SaveTagCombinationListAsync(new TagCombinationList(5, "e", new[] { "b" }, null, created.Timestamp), None);
+            Assert.Equal(created.Timestamp.Sequence + 1, updated.Timestamp.Sequence);
+            await Assert.ThrowsAsync<DBConcurrencyException>(() => lists.SaveTagCombinationListAsync(new TagCombinationList(5, null, new[] { "c" }, null, created.Timestamp), None));
+            await Assert.ThrowsAsync<DBConcurrencyException>(() => lists.SaveTagCombinationListAsync(new TagCombinationList(6, null, new[] { "c" }, null, created.Timestamp), None));
+            Assert.Equal("b", (await lists.GetAllTagCombinationListsAsync(None)).Single().TagCombinations.Single().Tags.Single());
+            await lists.DeleteTagCombinationListAsync(5, None);
+            Assert.Null(await lists.GetTagCombinationListAsync(5, None));
+
+            var certificates = client.Resolve<ISslCertificateExceptionDatabase>();
+            Assert.Null(await certificates.GetAsync("AB12", None));
+            var first = await certificates.SaveAsync(new SslCertificateException("AB12", null, new DateTime(2026, 1, 2, 0, 0, 0, DateTimeKind.Utc)), None);
+            var second = await certificates.SaveAsync(new SslCertificateException("AB12", null, new DateTime(2026, 1, 3, 0, 0, 0, DateTimeKind.Utc)), None);
+            Assert.Equal(first.Timestamp.Sequence + 1, second.Timestamp.Sequence);
+            var stored = await certificates.GetAsync("AB12", None);
+            Assert.Equal(new DateTime(2026, 1, 3, 0, 0, 0, DateTimeKind.Utc), stored.UpdatedUtcTime);
+            Assert.Equal(second.Timestamp, stored.Timestamp);
+        }
+
+        [Fact]
+        public void AuthenticationExceptionTellsWhatFailed()
+        {
+            Assert.Equal("Invalid username or password.", ManicTimeAuthenticationException.Create(new OAuthHttpAuthenticationResult(HttpAuthenticationStatus.InvalidCredentials)).Message);
+            Assert.EndsWith("'Domain/Username'.", ManicTimeAuthenticationException.Create(new HttpAuthenticationResult(HttpAuthenticationStatus.InvalidCredentials, null)).Message);
+            var unsupported = ManicTimeAuthenticationException.Create(new HttpAuthenticationResult(HttpAuthenticationStatus.UnsupportedAuthenticationMethod, "ntlm"));
+            Assert.Equal("Unsupported authentication method, should use 'ntlm' instead.", unsupported.Message);
+            Assert.Equal(HttpAuthenticationStatus.UnsupportedAuthenticationMethod, unsupported.AuthenticationStatus);
+            Assert.Equal(HttpAuthenticationStatus.Success, ManicTimeAuthenticationException.Create(new HttpAuthenticationResult(HttpAuthenticationStatus.Success, null)).AuthenticationStatus);
+        }
+    }
+}
