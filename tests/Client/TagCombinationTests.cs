@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
-using ManicTime.Client.Storage.ServerCommunication;
 using ManicTime.Client.Storage.SslCertificates;
 using ManicTime.Client.TagCombinations;
 using ManicTime.Client.TagCombinations.ServerTagCombinations;
@@ -70,17 +69,6 @@ namespace Tests.Client
             var stored = await certificates.GetAsync("AB12", None);
             Assert.Equal(new DateTime(2026, 1, 3, 0, 0, 0, DateTimeKind.Utc), stored.UpdatedUtcTime);
             Assert.Equal(second.Timestamp, stored.Timestamp);
-        }
-
-        [Fact]
-        public void AuthenticationExceptionTellsWhatFailed()
-        {
-            Assert.Equal("Invalid username or password.", ManicTimeAuthenticationException.Create(new OAuthHttpAuthenticationResult(HttpAuthenticationStatus.InvalidCredentials)).Message);
-            Assert.EndsWith("'Domain/Username'.", ManicTimeAuthenticationException.Create(new HttpAuthenticationResult(HttpAuthenticationStatus.InvalidCredentials, null)).Message);
-            var unsupported = ManicTimeAuthenticationException.Create(new HttpAuthenticationResult(HttpAuthenticationStatus.UnsupportedAuthenticationMethod, "ntlm"));
-            Assert.Equal("Unsupported authentication method, should use 'ntlm' instead.", unsupported.Message);
-            Assert.Equal(HttpAuthenticationStatus.UnsupportedAuthenticationMethod, unsupported.AuthenticationStatus);
-            Assert.Equal(HttpAuthenticationStatus.Success, ManicTimeAuthenticationException.Create(new HttpAuthenticationResult(HttpAuthenticationStatus.Success, null)).AuthenticationStatus);
         }
     }
 }

@@ -8,13 +8,16 @@ using Shared.Storage.Databases.Sql;
 
 namespace Shared.Storage.Databases
 {
-    public abstract class DatabaseConnection : IDatabaseConnection
+    /// <summary>
+    /// Runs commands on one connection, which is handed back once when this is disposed.
+    /// </summary>
+    public abstract class DatabaseQueryable : IDatabaseQueryable, IDisposable
     {
         readonly Func<Type, DbType> _getDbType;
         readonly Action<DbConnection> _releaseConnection;
         bool _isReleased;
 
-        protected DatabaseConnection(ISqlDatabase database, DbConnection connection, Func<Type, DbType> getDbType, Action<DbConnection> releaseConnection)
+        protected DatabaseQueryable(ISqlDatabase database, DbConnection connection, Func<Type, DbType> getDbType, Action<DbConnection> releaseConnection)
         {
             Database = database;
             Connection = connection;
@@ -42,6 +45,14 @@ namespace Shared.Storage.Databases
                 return;
             _isReleased = true;
             _releaseConnection(Connection);
+        }
+    }
+
+    public abstract class DatabaseConnection : DatabaseQueryable, IDatabaseConnection
+    {
+        protected DatabaseConnection(ISqlDatabase database, DbConnection connection, Func<Type, DbType> getDbType, Action<DbConnection> releaseConnection)
+            : base(database, connection, getDbType, releaseConnection)
+        {
         }
     }
 }

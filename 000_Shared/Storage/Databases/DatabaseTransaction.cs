@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Threading;
@@ -8,40 +7,20 @@ using Shared.Storage.Databases.Sql;
 
 namespace Shared.Storage.Databases
 {
-    public abstract class DatabaseTransaction : IDatabaseTransaction
+    public abstract class DatabaseTransaction : DatabaseQueryable, IDatabaseTransaction
     {
-        readonly Func<Type, DbType> _getDbType;
-        readonly Action<DbConnection> _releaseConnection;
-        bool _isReleased;
-
+        // The connection is taken here: the transaction forgets it once it is committed or rolled back.
         protected DatabaseTransaction(ISqlDatabase database, DbTransaction transaction, Func<Type, DbType> getDbType, Action<DbConnection> releaseConnection)
+            : base(database, transaction.Connection, getDbType, releaseConnection)
         {
-            Database = database;
             Transaction = transaction;
-            // Kept here: the transaction forgets its connection once it is committed or rolled back.
-            Connection = transaction.Connection;
-            _getDbType = getDbType;
-            _releaseConnection = releaseConnection;
         }
-
-        public ISqlDatabase Database { get; }
-
-        protected DbConnection Connection { get; }
 
         protected DbTransaction Transaction { get; }
 
         protected abstract int QueryBatchSize { get; }
 
-        public abstract Task<int> ExecuteNonQueryAsync(string sql, DbQueryParameter[] parameters, CancellationToken cancellationToken);
-        public abstract Task<object> ExecuteScalarAsync(string sql, DbQueryParameter[] parameters, CancellationToken cancellationToken);
-        public abstract Task EnumerateValuesAsync(string sql, DbQueryParameter[] parameters, int batchSize, Func<IReadOnlyList<object[]>, CancellationToken, Task> onBatchReady, CancellationToken cancellationToken);
-        public abstract Task ExecuteScriptAsync(string script, CancellationToken cancellationToken);
         public abstract Task InsertRowsAsync(DbTable table, DbRow[] rows, CancellationToken cancellationToken);
-
-        protected void AssignParameters(DbCommand command, DbQueryParameter[] parameters)
-        {
-            DatabaseCommon.AssignParameters(command, parameters, _getDbType);
-        }
 
         public void Commit()
         {
@@ -53,14 +32,13 @@ namespace Shared.Storage.Databases
             Transaction.Rollback();
         }
 
-        public virtual void Dispose()
+        /// <summary>
+        /// Disposing a transaction that was not committed rolls it back.
+        /// </summary>
+        public override void Dispose()
         {
-            if (_isReleased)
-                return;
-            _isReleased = true;
-            // Disposing a transaction that was not committed rolls it back.
             Transaction.Dispose();
-            _releaseConnection(Connection);
+            base.Dispose();
         }
     }
 }
