@@ -33,7 +33,10 @@ namespace Tests.Client
             var service = client.Resolve<ServerSynchronizationService>();
             var done = WaitForAsync(service.Observe(), s => s.ChangeType != TimelineStatusChangeType.Started);
             await service.SynchronizeAsync(client.Resolve<GlobalAppSettings>().GetSnapshot().GetServer());
-            return await done;
+            var status = await done;
+            // The timeline counts as in sync until just after its status is out.
+            await service.WaitForSynchronizationToCompleteAsync(None);
+            return status;
         }
 
         static async Task<Timeline> SingleTimelineAsync(IContainer client)

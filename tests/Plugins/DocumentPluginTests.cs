@@ -40,13 +40,24 @@ namespace Tests.Plugins
             return (registry, int.Parse(output.ToString().Trim().Split(':').Last()));
         }
 
-        static void Send(int port, string message)
+        /// <summary>
+        /// Sends until the plug-in has taken the message: a session that gets a message before it is fully open is
+        /// dropped by the websocket package.
+        /// </summary>
+        static void Send(int port, string url, bool isPrivate)
         {
-            using var client = new ClientWebSocket();
-            client.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/manictime-document"), CancellationToken.None).Wait();
-            Thread.Sleep(200);
-            client.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            Thread.Sleep(500);
+            var message = string.Format(Message, url, isPrivate ? "true" : "false");
+            Func<bool> taken = () => DocumentSocketServer.DocumentCache.TryGetValue("chrome", out var cached)
+                && cached.BrowserMessage.Url == url && cached.BrowserMessage.IsPrivate == isPrivate;
+            for (var attempt = 0; attempt < 5 && !taken(); attempt++)
+            {
+                using var client = new ClientWebSocket();
+                client.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/manictime-document"), CancellationToken.None).Wait();
+                Thread.Sleep(200);
+                client.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                for (var wait = 0; wait < 20 && !taken(); wait++)
+                    Thread.Sleep(100);
+            }
         }
 
         static DocumentInfo GetDocument(ServiceRegistry registry, string processName)
@@ -63,7 +74,7 @@ namespace Tests.Plugins
         public void BrowserMessageBecomesAWebSiteDocumentOfItsProcess()
         {
             var plugin = StartPlugin();
-            Send(plugin.Port, string.Format(Message, "https://example.com/a?b=1", "false"));
+            Send(plugin.Port, "https://example.com/a?b=1", false);
             var document = GetDocument(plugin.Registry, "chrome");
             Assert.Equal("example.com", document.DocumentGroupName);
             Assert.Equal("https://example.com/a?b=1", document.DocumentName);
@@ -77,10 +88,10 @@ namespace Tests.Plugins
         {
             var plugin = StartPlugin();
             Assert.Equal(ApplicationStatus.Track, GetStatus(plugin.Registry, "chrome"));
-            Send(plugin.Port, string.Format(Message, "example.com", "true"));
+            Send(plugin.Port, "example.com", true);
             Assert.Equal(ApplicationStatus.Private, GetStatus(plugin.Registry, "chrome"));
             Assert.Equal("http://example.com/", GetDocument(plugin.Registry, "chrome").DocumentName);
-            Send(plugin.Port, string.Format(Message, "example.com", "false"));
+            Send(plugin.Port, "example.com", false);
             Assert.Equal(ApplicationStatus.Track, GetStatus(plugin.Registry, "chrome"));
         }
 
@@ -88,7 +99,7 @@ namespace Tests.Plugins
         public void MessageOlderThanTenMinutesNoLongerCounts()
         {
             var plugin = StartPlugin();
-            Send(plugin.Port, string.Format(Message, "https://example.com/", "true"));
+            Send(plugin.Port, "https://example.com/", true);
             var container = DocumentSocketServer.DocumentCache["chrome"];
             typeof(BrowserMessageContainer).GetField("_createdAt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(container, DateTime.Now.AddMinutes(-11));
             Assert.Null(GetDocument(plugin.Registry, "chrome"));
@@ -103,7 +114,7 @@ namespace Tests.Plugins
             {
                 var plugin = StartPlugin();
                 Assert.True(plugin.Port > ((IPEndPoint)busy.LocalEndpoint).Port);
-                Send(plugin.Port, string.Format(Message, "https://example.com/", "false"));
+                Send(plugin.Port, "https://example.com/", false);
                 Assert.NotNull(GetDocument(plugin.Registry, "chrome"));
             }
             finally
