@@ -57,10 +57,10 @@ namespace Tests.Storage
             return container;
         }
 
-        static async Task<List<int>> BatchSizesAsync(IDatabaseQueryable queryable)
+        static async Task<List<int>> BatchSizesAsync(IDatabaseQueryable queryable, string table = "Sequence")
         {
             var sizes = new List<int>();
-            await queryable.EnumerateValuesAsync("select Value from Sequence order by Value", null, 2, (batch, ct) =>
+            await queryable.EnumerateValuesAsync($"select Value from {table} order by Value", null, 2, (batch, ct) =>
             {
                 sizes.Add(batch.Count);
                 return Task.CompletedTask;
@@ -107,29 +107,33 @@ namespace Tests.Storage
             var connectionString = ConnectionString();
             using var container = await StartAsync(connectionString);
             var database = container.Resolve<ISqlDatabaseProvider>().GetDatabase(connectionString);
-            var table = new DbTable("Sequence", new DbColumn("Name", typeof(string)), new DbColumn("Value", typeof(int)));
+            var table = new DbTable("Note", new DbColumn("Name", typeof(string)), new DbColumn("Value", typeof(int)));
+
+            using (var schema = await database.OpenConnectionAsync(None))
+                await schema.ExecuteScriptAsync("create table Note (Name text not null primary key, Value integer);", None);
 
             using (var transaction = await database.StartTransactionAsync(None))
             {
-                await transaction.InsertRowsAsync(table, new[] { new DbRow("a", 1), new DbRow("b", 2) }, None);
-                await transaction.ExecuteScriptAsync("insert into Sequence values ('c', 3);", None);
-                Assert.Equal(1, await transaction.ExecuteNonQueryAsync("update Sequence set Value = 4 where Name = 'c'", null, None));
-                Assert.Equal(14L, await transaction.ExecuteScalarAsync("select sum(Value) from Sequence", null, None));
-                Assert.Equal(new[] { 2, 2 }, await BatchSizesAsync(transaction));
+                await transaction.InsertRowsAsync(table, new[] { new DbRow("a", 1), new DbRow("b", 2), new DbRow("e", null) }, None);
+                await transaction.ExecuteScriptAsync("insert into Note values ('c', 3);", None);
+                Assert.Equal(1, await transaction.ExecuteNonQueryAsync("update Note set Value = 4 where Name = 'c'", null, None));
+                Assert.Equal(7L, await transaction.ExecuteScalarAsync("select sum(Value) from Note", null, None));
+                Assert.Equal(1L, await transaction.ExecuteScalarAsync("select count(*) from Note where Name = 'e' and Value is null", null, None));
+                Assert.Equal(new[] { 2, 2 }, await BatchSizesAsync(transaction, "Note"));
                 transaction.Commit();
             }
             using (var transaction = await database.StartTransactionAsync(None))
             {
                 await Assert.ThrowsAsync<ArgumentException>(() => transaction.InsertRowsAsync(table, new[] { new DbRow("d", 5), new DbRow("e") }, None));
-                Assert.Equal(4L, await transaction.ExecuteScalarAsync("select count(*) from Sequence", null, None));
-                await transaction.ExecuteNonQueryAsync("delete from Sequence", null, None);
+                Assert.Equal(4L, await transaction.ExecuteScalarAsync("select count(*) from Note", null, None));
+                await transaction.ExecuteNonQueryAsync("delete from Note", null, None);
                 transaction.Rollback();
             }
             using (var transaction = await database.StartTransactionAsync(None))
-                await transaction.ExecuteNonQueryAsync("delete from Sequence", null, None);
+                await transaction.ExecuteNonQueryAsync("delete from Note", null, None);
 
             using var connection = await database.OpenConnectionAsync(None);
-            Assert.Equal(4L, await connection.ExecuteScalarAsync("select count(*) from Sequence", null, None));
+            Assert.Equal(4L, await connection.ExecuteScalarAsync("select count(*) from Note", null, None));
         }
 
         [Fact]

@@ -128,7 +128,7 @@ namespace Shared.Storage.SQLite.Windows
 						for (var columnIndex = 0; columnIndex < table.Columns.Length; ++columnIndex)
 						{
 							var parameter = command.Parameters[columnIndex];
-							parameter.Value = row[columnIndex];
+							parameter.Value = row[columnIndex] ?? DBNull.Value;
 						}
 
 						// Rows are written one at a time in the caller's transaction; a failure or
