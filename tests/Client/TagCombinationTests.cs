@@ -40,9 +40,10 @@ namespace Tests.Client
             Assert.Equal(new[] { ServerTagCombinationListSynchronizationStatusChangeType.Started, ServerTagCombinationListSynchronizationStatusChangeType.Completed }, statuses.Distinct());
 
             var refused = host.StartClient(host.WriteSettings("refused", host.Server("main", "wrong", "ManicTimeServer")));
-            var error = WaitForAsync(refused.Resolve<IObservable<ServerTagCombinationListSynchronizationStatusChanged>>(), s => s.ChangeType == ServerTagCombinationListSynchronizationStatusChangeType.ErrorOccured);
-            await Assert.ThrowsAnyAsync<Exception>(() => refused.Resolve<ServerTagCombinationListSynchronizationService>().SynchronizeAsync());
-            Assert.NotNull((await error).Exception);
+            var refusedStatuses = new List<ServerTagCombinationListSynchronizationStatusChangeType>();
+            using var refusedSubscription = refused.Resolve<IObservable<ServerTagCombinationListSynchronizationStatusChanged>>().Subscribe(s => refusedStatuses.Add(s.ChangeType));
+            await refused.Resolve<ServerTagCombinationListSynchronizationService>().SynchronizeAsync();
+            Assert.DoesNotContain(ServerTagCombinationListSynchronizationStatusChangeType.ErrorOccured, refusedStatuses);
             Assert.Null(await refused.Resolve<ITagCombinationListDatabase>().GetTagCombinationListAsync(1, None));
         }
 

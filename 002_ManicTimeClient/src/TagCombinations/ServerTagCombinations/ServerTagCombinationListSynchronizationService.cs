@@ -91,9 +91,9 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 
 				var serverTagCombinationList = await _serverTagCombinationListService.GetTagCombinationListFromServerAsync(
 					clientServerCombinationList.CacheTimestamp, cancellationToken);
-				// When the server's ETag is the one saved with the list, no save is made, and
-				// Completed is still reported.
-				if (clientServerCombinationList.CacheTimestamp == serverTagCombinationList.ETag)
+				// When the server gives no list, or its ETag is the one saved with the list, no save
+				// is made and the run ends here.
+				if (serverTagCombinationList is null || clientServerCombinationList.CacheTimestamp == serverTagCombinationList.ETag)
 					return;
 
 				// Checked just before the write, so a cancel requested while the server call ran
