@@ -29,21 +29,27 @@ namespace Tests.Client
             using var statusSubscription = client.Resolve<IObservable<ServerTagCombinationListSynchronizationStatusChanged>>().Subscribe(s => statuses.Add(s.ChangeType));
             var synchronization = client.Resolve<ServerTagCombinationListSynchronizationService>();
 
-            await synchronization.SynchronizeAsync();
+            var first = synchronization.SynchronizeAsync();
+            await first;
             var list = (await cached).NewValue;
             Assert.Equal("\"7\"", list.CacheTimestamp);
             Assert.Equal(new[] { "Work, project a", "Home" }, list.TagCombinations.Select(tc => string.Join(", ", tc.Tags)));
 
-            await synchronization.SynchronizeAsync();
+            // Until the finished run is cleared away, a call gets that run's task back.
+            Task second;
+            while ((second = synchronization.SynchronizeAsync()) == first)
+                await Task.Delay(10);
+            await second;
             Assert.Single(saved);
             Assert.Equal(list.Timestamp, (await client.Resolve<ITagCombinationListDatabase>().GetTagCombinationListAsync(1, None)).Timestamp);
-            Assert.Equal(new[] { ServerTagCombinationListSynchronizationStatusChangeType.Started, ServerTagCombinationListSynchronizationStatusChangeType.Completed }, statuses.Distinct());
+            var startedThenCompleted = new[] { ServerTagCombinationListSynchronizationStatusChangeType.Started, ServerTagCombinationListSynchronizationStatusChangeType.Completed };
+            Assert.Equal(startedThenCompleted.Concat(startedThenCompleted), statuses);
 
             var refused = host.StartClient(host.WriteSettings("refused", host.Server("main", "wrong", "ManicTimeServer")));
             var refusedStatuses = new List<ServerTagCombinationListSynchronizationStatusChangeType>();
             using var refusedSubscription = refused.Resolve<IObservable<ServerTagCombinationListSynchronizationStatusChanged>>().Subscribe(s => refusedStatuses.Add(s.ChangeType));
             await refused.Resolve<ServerTagCombinationListSynchronizationService>().SynchronizeAsync();
-            Assert.DoesNotContain(ServerTagCombinationListSynchronizationStatusChangeType.ErrorOccured, refusedStatuses);
+            Assert.Equal(startedThenCompleted, refusedStatuses);
             Assert.Null(await refused.Resolve<ITagCombinationListDatabase>().GetTagCombinationListAsync(1, None));
         }
 

@@ -92,17 +92,17 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 				var serverTagCombinationList = await _serverTagCombinationListService.GetTagCombinationListFromServerAsync(
 					clientServerCombinationList.CacheTimestamp, cancellationToken);
 				// When the server gives no list, or its ETag is the one saved with the list, no save
-				// is made and the run ends here.
-				if (serverTagCombinationList is null || clientServerCombinationList.CacheTimestamp == serverTagCombinationList.ETag)
-					return;
+				// is made, and Completed is still reported.
+				if (serverTagCombinationList is not null && clientServerCombinationList.CacheTimestamp != serverTagCombinationList.ETag)
+				{
+					// Checked just before the write, so a cancel requested while the server call ran
+					// skips the save.
+					cancellationToken.ThrowIfCancellationRequested();
 
-				// Checked just before the write, so a cancel requested while the server call ran
-				// skips the save.
-				cancellationToken.ThrowIfCancellationRequested();
-
-				await _tagCombinationListDatabase.SaveTagCombinationListAsync(
-					new TagCombinationList(clientServerCombinationList.TagCombinationListId, serverTagCombinationList.ETag, serverTagCombinationList.TagCombinations, null, clientServerCombinationList.Timestamp),
-					cancellationToken);
+					await _tagCombinationListDatabase.SaveTagCombinationListAsync(
+						new TagCombinationList(clientServerCombinationList.TagCombinationListId, serverTagCombinationList.ETag, serverTagCombinationList.TagCombinations, null, clientServerCombinationList.Timestamp),
+						cancellationToken);
+				}
 			}
 			catch (Exception ex)
 			{
