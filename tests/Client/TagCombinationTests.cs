@@ -73,6 +73,7 @@ namespace Tests.Client
             var first = await certificates.SaveAsync(new SslCertificateException("AB12", null, new DateTime(2026, 1, 2, 0, 0, 0, DateTimeKind.Utc)), None);
             var second = await certificates.SaveAsync(new SslCertificateException("AB12", null, new DateTime(2026, 1, 3, 0, 0, 0, DateTimeKind.Utc)), None);
             Assert.Equal(first.Timestamp.Sequence + 1, second.Timestamp.Sequence);
+            Assert.Null(await certificates.GetAsync("CD34", None));
             var stored = await certificates.GetAsync("AB12", None);
             Assert.Equal(new DateTime(2026, 1, 3, 0, 0, 0, DateTimeKind.Utc), stored.UpdatedUtcTime);
             Assert.Equal(second.Timestamp, stored.Timestamp);

@@ -18,6 +18,7 @@ namespace ManicTime.Client.TagCombinations
         private readonly TimestampedValueCacheManager<int, TagCombinationList> _cacheManager;
         private readonly IDisposable _tagCombinationListSavedSubscription;
         private readonly object _syncRoot = new object();
+        private Task _lastCachedUpdated = Task.CompletedTask;
 
         public TagCombinationListCache(
             ITagCombinationListDatabase tagCombinationListDatabase,
@@ -104,7 +105,8 @@ namespace ManicTime.Client.TagCombinations
         {
             // Do this on another task thread so that OnNext would
             // not need to wait for cache manager to release the lock
-            Task.Run(() => _tagCombinationListCacheUpdatedObserver.OnNext(value));
+            // Each update waits for the one before, so the observer gets them one at a time and in order
+            _lastCachedUpdated = _lastCachedUpdated.ContinueWith(t => _tagCombinationListCacheUpdatedObserver.OnNext(value), TaskScheduler.Default);
         }
     }
 }

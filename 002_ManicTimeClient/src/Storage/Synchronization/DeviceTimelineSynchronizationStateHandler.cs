@@ -27,8 +27,7 @@ namespace ManicTime.Client.Storage.Synchronization
 		}
 		public async Task<TimelineSynchronizationStates> InitializeStatesAsync(ILocalTimelineSynchronizationDatabase local, IRemoteTimelineSynchronizationDatabase remote, CancellationToken cancellationToken)
 		{
-			// Blocks on the device info call, and that call ignores the cancellation token.
-			var deviceEnvironmentId = _deviceInfoReader.GetDeviceInfoAsync(CancellationToken.None).Result.EnvironmentId;
+			var deviceEnvironmentId = (await _deviceInfoReader.GetDeviceInfoAsync(cancellationToken).ConfigureAwait(false)).EnvironmentId;
 			var timeline = _timelineCache.Timelines.FirstOrDefault(t =>
 					t.EnvironmentId == deviceEnvironmentId &&
 					t.IsIncludedByServerTimeline(TimelineHome.Device, _settingsServerTimeline));
