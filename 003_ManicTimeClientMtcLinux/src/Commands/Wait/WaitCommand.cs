@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using Oblatix.ManicTime.Shared.Helpers;
+using Mono.Unix;
 using Mono.Unix.Native;
 
 namespace ManicTime.Client.Mtc.Linux.Commands.Wait
@@ -76,9 +77,8 @@ namespace ManicTime.Client.Mtc.Linux.Commands.Wait
 
             try
             {
-                // A failing kill syscall returns an error code rather than throwing, so Killed is
-                // printed even when the signal was not delivered.
-                Syscall.kill(id, Signum.SIGKILL);
+                // A failing kill syscall returns an error code rather than throwing; it is thrown here.
+                UnixMarshal.ThrowExceptionForLastErrorIf(Syscall.kill(id, Signum.SIGKILL));
                 Output.WriteLine("Killed.");
                 return true;
             }
