@@ -15,13 +15,13 @@ namespace Plugins.Socket
 {
 	public class DocumentSocketServer
 	{
-		public static Dictionary<string, BrowserMessageContainer> DocumentCache { get; private set; }
+		public static ConcurrentDictionary<string, BrowserMessageContainer> DocumentCache { get; private set; }
 		private WebSocketServer _server;
 		private int _startPort = 42870;
 
 		public DocumentSocketServer()
 		{
-			DocumentCache = new Dictionary<string, BrowserMessageContainer>();
+			DocumentCache = new ConcurrentDictionary<string, BrowserMessageContainer>();
 			//server start retry timer
 			var timer = new System.Timers.Timer();
 			timer.AutoReset = true;
