@@ -44,7 +44,15 @@ namespace Oblatix.ManicTime.Shared.Database
                     }
                 }
                 var newConnection = _createConnection();
-                await newConnection.OpenAsync(cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await newConnection.OpenAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    newConnection.Dispose();
+                    throw;
+                }
                 return newConnection;
             }
             catch

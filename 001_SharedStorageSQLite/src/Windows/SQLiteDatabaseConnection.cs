@@ -87,15 +87,11 @@ namespace Shared.Storage.SQLite.Windows
 			using (var cancellationTokenSource = CreateCancellationTokenSourceIfNeeded(cancellationToken))
 			using (cancellationToken.Register(command.Cancel))
 			{
-				// Splitting on every semicolon also breaks statements that hold a semicolon inside
-				// a string literal or a trigger body.
-				foreach (var commandText in script.Split(';'))
+				// The command runs the script's statements in turn, so a semicolon inside a string
+				// literal or a trigger body stays in its statement. Skip an empty script.
+				if (!string.IsNullOrWhiteSpace(script))
 				{
-					// Skip empty commands.
-					if (string.IsNullOrWhiteSpace(commandText))
-						continue;
-
-					command.CommandText = commandText;
+					command.CommandText = script;
 					await command.ExecuteNonQueryAsync(cancellationToken)
 						.ConfigureAwait(continueOnCapturedContext: false);
 				}

@@ -149,14 +149,11 @@ namespace Shared.Storage.SQLite.Windows
 			{
 				command.Transaction = Transaction;
 
-				// Empty pieces, such as the text after a trailing semicolon, are skipped.
-				foreach (var commandText in script.Split(';'))
+				// The command runs the script's statements in turn, so a semicolon inside a string
+				// literal or a trigger body stays in its statement. Skip an empty script.
+				if (!string.IsNullOrWhiteSpace(script))
 				{
-					// Skip empty commands.
-					if (string.IsNullOrWhiteSpace(commandText))
-						continue;
-
-					command.CommandText = commandText;
+					command.CommandText = script;
 					await command.ExecuteNonQueryAsync(cancellationToken)
 						.ConfigureAwait(continueOnCapturedContext: false);
 				}
