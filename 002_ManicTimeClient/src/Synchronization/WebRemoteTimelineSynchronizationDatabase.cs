@@ -198,20 +198,20 @@ namespace ManicTime.Client.Synchronization
 
             // These status checks must come before EnsureSuccessStatusCode. Without them, callers
             // would get a generic HTTP error instead of the typed exceptions they can handle.
-            if ((int) response.StatusCode == 423)
+            if (response.StatusCode == HttpStatusCode.Locked)
             {
                 throw new TimelineIsBeingChangedException();
             }
 
             // 409 means the server's last change id no longer matches the expected one, so callers
             // must fetch new changes first.
-            if ((int) response.StatusCode == 409)
+            if (response.StatusCode == HttpStatusCode.Conflict)
             {
                 throw new TimelineHasChangedException();
             }
 
             // 422 means the server rejected the batch as too large.
-            if ((int) response.StatusCode == 422)
+            if (response.StatusCode == HttpStatusCode.UnprocessableEntity)
             {
                 throw new ChangeTooLargeException();
             }
